@@ -1,0 +1,15 @@
+namespace JollySaver
+{
+    internal class Mesh
+    {
+        /// <summary>
+        /// GL object handles for the vertex array, vertex buffer and index buffer.
+        /// </summary>
+        public uint Vao, Vbo, Ibo;
+        public int Verts;
+        /// <summary>
+        /// Normalising scale for the model.
+        /// </summary>
+        public float Norm;
+    }
+}
