@@ -48,11 +48,16 @@ int GetClientRect(void *hwnd, RECT *rc)
     return 1;
 }
 
+/* A Mono form's handle is its client area, inside a frame window of Mono's own that Mono keeps
+ * placing in screen coordinates. On Windows the form is one window and moves as a whole: here the
+ * frame goes into the new parent too, so nothing is left behind, and the client area is put above
+ * it at 0,0, where Mono keeps it for a borderless form. */
 void *SetParent(void *child, void *parent)
 {
     Window root, old = 0, *kids = NULL;
     unsigned n;
     if (XQueryTree(X(), (Window)child, &root, &old, &kids, &n) && kids) XFree(kids);
+    if (old && old != root) XReparentWindow(X(), old, (Window)parent, 0, 0);
     XReparentWindow(X(), (Window)child, (Window)parent, 0, 0);
     XSync(X(), False);
     return (void *)old;

@@ -21,13 +21,13 @@ namespace JollySaver.Tests
             return Process.Start(psi);
         }
 
-        internal static string Run(string args, string env = null)
+        internal static string Run(string args, string env = null, int exitCode = 0)
         {
             using (var p = Start(args, env))
             {
                 string output = p.StandardOutput.ReadToEnd();
                 Assert.True(p.WaitForExit(120000));
-                Assert.Equal(0, p.ExitCode);
+                Assert.Equal(exitCode, p.ExitCode);
                 return output;
             }
         }
@@ -62,16 +62,22 @@ namespace JollySaver.Tests
             Assert.Contains("interop functions: missing", output);
         }
 
-        static Process StartFullscreen()
+        // Waits up to 20 s for the saver's window to be mapped.
+        static bool SaverShown()
         {
-            var p = Start("/s");
-            // The saver is up once its window is mapped.
             for (int i = 0; i < 100; i++)
             {
                 using (var s = Process.Start(new ProcessStartInfo("xdotool", "search --onlyvisible --name \"^Jolly Christmas$\"") { UseShellExecute = false, RedirectStandardOutput = true }))
-                    if (s.StandardOutput.ReadToEnd().Trim().Length > 0) break;
+                    if (s.StandardOutput.ReadToEnd().Trim().Length > 0) return true;
                 Thread.Sleep(200);
             }
+            return false;
+        }
+
+        static Process StartFullscreen()
+        {
+            var p = Start("/s");
+            Assert.True(SaverShown());
             Thread.Sleep(2000);
             Xdotool("mousemove 640 360");
             Thread.Sleep(500);
@@ -95,6 +101,26 @@ namespace JollySaver.Tests
                 Assert.True(p.WaitForExit(10000));
                 Assert.Equal(0, p.ExitCode);
             }
+        }
+    
+        [Fact]
+        public void PreviewRunsInThePaneAndEndsWhenItIsDestroyed()
+        {
+            var psi = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "preview_host"), "8 \"" + Exe + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var host = Process.Start(psi))
+            {
+                Assert.True(SaverShown());
+                Assert.False(host.HasExited);
+                string output = host.StandardOutput.ReadToEnd();
+                Assert.True(host.WaitForExit(30000));
+                Assert.Contains("saver exit code: 0", output);
+            }
+        }
+
+        [Fact]
+        public void PreviewWithoutHandleFails()
+        {
+            Run("/p", exitCode: 1);
         }
     }
 }
