@@ -55,11 +55,18 @@ namespace JollySaver.Tests
         }
 
         [Fact]
-        public void ProbeReportsGlAndMissingInterop()
+        public void ProbeReportsGlAndInteropAndPresentsHdr10OnlyOnAnHdrDisplay()
         {
             string output = Run("/probe");
             Assert.Matches(@"(?m)^GL \d\.\d.* \| ", output);
             Assert.Contains("interop functions: missing", output);
+            Assert.Contains("no display has Windows HDR on -> SDR", output);
+            Assert.DoesNotContain("frames presented", output);
+
+            output = Run("/probe", "STUB_DISPLAY_HDR=1");
+            Assert.Contains(": HDR on, panel peak", output);
+            Assert.Matches(@"HDR10 swapchain 256x144 \(BT\.2020 PQ, peak \d+ nits\), readback copy", output);
+            Assert.Matches(@"30 HDR10 frames presented OK \([\d.]+ ms each\)", output);
         }
 
         // Waits up to 20 s for the saver's window to be mapped.
