@@ -23,7 +23,7 @@ struct Obj {
     void **vtbl;
     int refs;
     Obj *held;              /* an object this one keeps a reference on (a swap chain's back buffer) */
-    uint32_t w, h;          /* textures and swap chains */
+    uint32_t w, h;          /* textures */
     uint8_t *bytes;         /* textures: 4 bytes a pixel */
     long frames;            /* swap chains */
 };
@@ -46,8 +46,6 @@ static uint32_t Release(Obj *o)
     }
     return left;
 }
-
-static Obj *texture(uint32_t w, uint32_t h);
 
 /* QueryInterface for objects that are their own further interfaces */
 static int32_t self_if(Obj *o, const GUID *iid, const GUID *a, const GUID *b, Obj **out)
@@ -119,7 +117,6 @@ static int32_t fac_create_sc(Obj *o, Obj *dev, void *hwnd, const SwapDesc *d, vo
 {
     (void)o; (void)dev; (void)hwnd; (void)fs; (void)restrict_to;
     Obj *sc = make(sc_vt);
-    sc->w = d->w; sc->h = d->h;
     sc->held = texture(d->w, d->h);
     *out = sc;
     return S_OK;
