@@ -83,8 +83,8 @@ namespace JollySaver
             Array.Resize(ref Kind, m);
             // Only new slots get a kind, so existing models keep theirs when the buffers grow.
             for (int j = old; j < m; j++) Kind[j] = PickKind(Hash(j, 1));
-            // Slot 0 is forced to kind 0, the centre model of the star scene.
-            Kind[0] = 0;
+            // Slot 0 is forced to kind 4 (star), the centre model of the star scene.
+            Kind[0] = 4;
         }
 
         // Time line: which scene, the time in the scene and the blend factor 0..1 (smooth)

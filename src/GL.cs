@@ -81,6 +81,8 @@ namespace JollySaver
         public delegate IntPtr DXOpen(IntPtr device);
         public delegate IntPtr DXRegister(IntPtr dev, IntPtr obj, uint name, uint type, uint access);
         public delegate bool DXLock(IntPtr dev, int count, IntPtr[] objs);
+        public delegate bool DXUnregister(IntPtr dev, IntPtr obj);
+        public delegate bool DXClose(IntPtr dev);
 
         public static U ActiveTexture, BindVertexArray, CompileShader, EnableVertexAttribArray, GenerateMipmap, LinkProgram, UseProgram;
         public static UU AttachShader, BindBuffer, BindFramebuffer, BindRenderbuffer, VertexAttribDivisor;
@@ -109,6 +111,8 @@ namespace JollySaver
         public static DXOpen DXOpenDevice;                 // WGL_NV_DX_interop
         public static DXRegister DXRegisterObject;
         public static DXLock DXLockObjects, DXUnlockObjects;
+        public static DXUnregister DXUnregisterObject;
+        public static DXClose DXCloseDevice;
 
         // Fills every delegate field from the current context: "gl" + name, and the WGL
         // extensions under their own names.

@@ -276,8 +276,11 @@ namespace JollySaver
 
         public void Dispose()
         {
-            // Interop objects and the GL texture are not released here. Only the D3D references
-            // and the staging buffer are.
+            // GL-side objects go first: the interop object and device still refer to tex and dev.
+            if (glObj != IntPtr.Zero) { GL.DXUnregisterObject(glDev, glObj); glObj = IntPtr.Zero; }
+            if (glDev != IntPtr.Zero) { GL.DXCloseDevice(glDev); glDev = IntPtr.Zero; }
+            if (fbo != 0) { GL.DeleteFramebuffers(1, ref fbo); fbo = 0; }
+            if (glTex != 0) { GL.DeleteTextures(1, ref glTex); glTex = 0; }
             Rel(ref back); Rel(ref tex); Rel(ref sc); Rel(ref ctx); Rel(ref dev);
             if (staging != IntPtr.Zero) { Marshal.FreeHGlobal(staging); staging = IntPtr.Zero; }
         }

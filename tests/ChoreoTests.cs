@@ -49,6 +49,16 @@ namespace JollySaver.Tests
         }
 
         [Fact]
+        public void StarSceneCentreIsTheBigStar()
+        {
+            var c = Make();
+            Pose[] p; float swoop;
+            int n = c.Evaluate(30, out p, out swoop);
+            Assert.Equal(4, c.Kind[0]);
+            Assert.True(p.Skip(1).Take(n - 1).All(x => x.S < p[0].S));
+        }
+
+        [Fact]
         public void SwoopAmountRestsSwoopsInHoldsAndSwoopsOut()
         {
             var c = Make();
