@@ -12,9 +12,6 @@ namespace JollySaver
     {
         const string DLL = "opengl32.dll";
 
-        public const uint RGBA = 0x1908, UNSIGNED_BYTE = 0x1401, FLOAT = 0x1406;
-        public const int RGBA16F = 0x881A;
-
         public const int GL_TRIANGLES = 0x0004, GL_LEQUAL = 0x0203, GL_DEPTH_BUFFER_BIT = 0x0100, GL_COLOR_BUFFER_BIT = 0x4000,
             GL_DEPTH_TEST = 0x0B71, GL_SCISSOR_TEST = 0x0C11, GL_PACK_ALIGNMENT = 0x0D05, GL_TEXTURE_2D = 0x0DE1,
             GL_UNSIGNED_BYTE = 0x1401, GL_FLOAT = 0x1406, GL_RGBA = 0x1908, GL_BGRA = 0x80E1, GL_RGBA8 = 0x8058, GL_RGBA16F = 0x881A,

@@ -221,9 +221,9 @@ namespace JollySaver
                 if (glDev != IntPtr.Zero)
                 {
                     GL.GenTextures(1, out glTex);
-                    // 0x0DE1 is GL_TEXTURE_2D and 0x0002 is WGL_ACCESS_WRITE_DISCARD_NV. GL only
-                    // writes, so prior contents need not be preserved.
-                    glObj = GL.DXRegisterObject(glDev, tex, glTex, 0x0DE1, 0x0002);
+                    // 0x0002 is WGL_ACCESS_WRITE_DISCARD_NV. GL only writes, so prior contents need
+                    // not be preserved.
+                    glObj = GL.DXRegisterObject(glDev, tex, glTex, GL.GL_TEXTURE_2D, 0x0002);
                     interop = glObj != IntPtr.Zero;
                     if (!interop) { GL.DeleteTextures(1, ref glTex); glTex = 0; }
                 }
@@ -231,7 +231,7 @@ namespace JollySaver
             if (!interop)
             {
                 // fallback: ReadPixels staging + UpdateSubresource (slower, but works everywhere)
-                glTex = Renderer.MakeTexture(w, h, 0x8059, 0x1908, 0x8368);
+                glTex = Renderer.MakeTexture(w, h, 0x8059, GL.GL_RGBA, 0x8368);
                 // One 4-byte pixel per texel: for example, 1920x1080 gives 8,294,400 bytes.
                 staging = Marshal.AllocHGlobal(w * h * 4);
             }
@@ -261,11 +261,11 @@ namespace JollySaver
             if (interop) GL.DXUnlockObjects(glDev, 1, new IntPtr[] { glObj });
             else
             {
-                GL.BindFramebuffer(0x8CA8, fbo);
+                GL.BindFramebuffer(GL.GL_READ_FRAMEBUFFER, fbo);
                 // A pack alignment of 4 matches the row pitch of W*4 handed to UpdateSubresource,
                 // with no padding between rows.
-                GL.PixelStorei(0x0D05, 4);
-                GL.ReadPixels(0, 0, W, H, 0x1908, 0x8368, staging);
+                GL.PixelStorei(GL.GL_PACK_ALIGNMENT, 4);
+                GL.ReadPixels(0, 0, W, H, GL.GL_RGBA, 0x8368, staging);
                 update(ctx, tex, 0, IntPtr.Zero, staging, (uint)(W * 4), 0);
             }
             copy(ctx, back, tex);

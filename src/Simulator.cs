@@ -158,8 +158,8 @@ internal static class Program
         _ = f.Handle;
         f.InitGL(st, false);
         Console.WriteLine("GL " + GL.Str(0x1F02) + " | " + GL.Str(0x1F01));
-        uint fboSdr = f.R.FboForTexture(Renderer.MakeTexture(w, h, 0x8058u, GL.RGBA, GL.UNSIGNED_BYTE));
-        uint fboHdr = f.R.FboForTexture(Renderer.MakeTexture(w, h, (uint)GL.RGBA16F, GL.RGBA, GL.FLOAT));
+        uint fboSdr = f.R.FboForTexture(Renderer.MakeTexture(w, h, GL.GL_RGBA8, GL.GL_RGBA, GL.GL_UNSIGNED_BYTE));
+        uint fboHdr = f.R.FboForTexture(Renderer.MakeTexture(w, h, GL.GL_RGBA16F, GL.GL_RGBA, GL.GL_FLOAT));
         var views = new List<Rectangle> { new(0, 0, w, h) };
         float[] linear = new float[w * h * 4];
         foreach (string tt in rest[3].Split(','))
@@ -181,11 +181,11 @@ internal static class Program
             // The HDR pass renders into the float target for the statistics. The PNG comes only
             // from the 8-bit target.
             f.R.Draw(w, h, views, t, fboHdr, 1, true, false);
-            GL.BindFramebuffer(0x8CA8u, fboHdr);
+            GL.BindFramebuffer(GL.GL_READ_FRAMEBUFFER, fboHdr);
             // The buffer is pinned only for the duration of the read, so the GC cannot move it
             // while GL writes into it.
             var gch = GCHandle.Alloc(linear, GCHandleType.Pinned);
-            GL.ReadPixels(0, 0, w, h, GL.RGBA, GL.FLOAT, gch.AddrOfPinnedObject());
+            GL.ReadPixels(0, 0, w, h, GL.GL_RGBA, GL.GL_FLOAT, gch.AddrOfPinnedObject());
             gch.Free();
             var lum = new float[w * h];
             double sum = 0;
