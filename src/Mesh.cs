@@ -3,9 +3,9 @@ namespace JollySaver
     internal class Mesh
     {
         /// <summary>
-        /// GL object handles for the vertex array, vertex buffer and index buffer.
+        /// GL object handles for the vertex array, vertex buffer and per-instance buffer.
         /// </summary>
-        public uint Vao, Vbo, Ibo;
+        public uint Vao, Vbo, InstanceVbo;
         public int Verts;
         /// <summary>
         /// Normalising scale for the model.

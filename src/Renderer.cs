@@ -16,9 +16,9 @@ namespace JollySaver
     /// </summary>
     internal class Renderer
     {
-        private const int NK = 8;
+        private const int KINDS = 8;
         private static readonly string[] NAMES = new[] { "santa", "tree", "elf", "ornament", "wreath", "reindeer", "sleigh", "hearth" };
-        private Mesh[] meshes = new Mesh[8];
+        private Mesh[] meshes = new Mesh[KINDS];
         private uint objProg, bgProg;
         private uint bgVao;
         // MSAA target, resolved into an HDR colour buffer that the post pass tone-maps
@@ -30,8 +30,8 @@ namespace JollySaver
         /// Per-kind instance staging arrays are reused every frame to avoid allocations; instN
         /// holds the live count in each.
         /// </summary>
-        private float[][] inst = new float[8][];
-        private int[] instN = new int[8];
+        private float[][] inst = new float[KINDS][];
+        private int[] instN = new int[KINDS];
         private Dictionary<int, Choreo> choreos = new Dictionary<int, Choreo>();
         /// <summary>
         /// The peak brightness in nits passed to the HDR10 path. Colours are compressed toward it
@@ -43,7 +43,7 @@ namespace JollySaver
         /// Each kind starts with room for 64 instances of 20 floats; DrawView doubles the array
         /// when more are needed.
         /// </summary>
-        public Renderer(Settings s) { st = s; for (int k = 0; k < 8; k++) inst[k] = new float[20 * 64]; }
+        public Renderer(Settings s) { st = s; for (int k = 0; k < KINDS; k++) inst[k] = new float[20 * 64]; }
 
         private static Stream Res(string name) => Assembly.GetExecutingAssembly().GetManifestResourceStream(name)
                 ?? throw new Exception("missing resource " + name);
@@ -462,9 +462,10 @@ void main(){
                 GL.EnableVertexAttribArray(1); GL.VertexAttribPointer(1, 3, GL.GL_FLOAT, false, 40, new IntPtr(12));
                 GL.EnableVertexAttribArray(2); GL.VertexAttribPointer(2, 3, GL.GL_FLOAT, false, 40, new IntPtr(24));
                 GL.EnableVertexAttribArray(3); GL.VertexAttribPointer(3, 1, GL.GL_FLOAT, false, 40, new IntPtr(36));
-                // Attribute pointers capture the buffer bound at the time they are set, so Ibo
-                // must be bound here before the loop. DrawView later refills this same buffer.
-                GL.GenBuffers(1, out m.Ibo); GL.BindBuffer(GL.GL_ARRAY_BUFFER, m.Ibo);
+                // Attribute pointers capture the buffer bound at the time they are set, so the
+                // instance buffer must be bound here before the loop. DrawView later refills this
+                // same buffer.
+                GL.GenBuffers(1, out m.InstanceVbo); GL.BindBuffer(GL.GL_ARRAY_BUFFER, m.InstanceVbo);
                 // Five vec4 attributes at locations 4 to 8 each advance once per instance, reading
                 // the 80-byte records: four matrix columns plus hue, glow and aux amount.
                 for (uint a = 0; a < 5; a++)
@@ -538,7 +539,6 @@ void main(){
         // the HDR texture, then tone-maps that with bloom into the output target
         public void Draw(int w, int h, List<Rectangle> vps, double t, uint target, float scale, bool hdr, bool flipY)
         {
-            int baseW = w, baseH = h;
             // Each dimension of the internal render size is at least 2 pixels, so a tiny scale
             // cannot produce zero-sized targets.
             int tw = Math.Max(2, (int)(w * scale)), th = Math.Max(2, (int)(h * scale));
@@ -574,11 +574,11 @@ void main(){
             GL.BindFramebuffer(GL.GL_FRAMEBUFFER, target);
             // The post pass writes at the output size, upsampling the scaled HDR image with linear
             // filtering.
-            GL.Viewport(0, 0, baseW, baseH);
+            GL.Viewport(0, 0, w, h);
             GL.Disable(GL.GL_DEPTH_TEST);
             GL.UseProgram(postProg);
             GL.Uniform1i(U(postProg, "hdr"), 0);
-            GL.Uniform2f(U(postProg, "outRes"), baseW, baseH);
+            GL.Uniform2f(U(postProg, "outRes"), w, h);
             GL.Uniform1i(U(postProg, "sdr"), hdr ? 0 : 1);
             GL.Uniform1i(U(postProg, "flipY"), flipY ? 1 : 0);
             GL.Uniform1f(U(postProg, "peak"), PeakNits);
@@ -621,7 +621,7 @@ void main(){
             GL.DrawArrays(GL.GL_TRIANGLES, 0, 3);
             // camera
             float tt = (float)t;
-            float camD = 3f;
+            float camD = Choreo.CAM_D;
             // The eye orbits within ranges scaled by zr and is pulled back by 0.3*zr. When zr is 0
             // it sits fixed at (0, 0, camD).
             V3 eye = new V3(1.1f * zr * (float)Math.Sin(tt * 0.23), 0.6f * zr * (float)Math.Sin(tt * 0.17 + 1), camD + 0.3f * zr);
@@ -631,7 +631,7 @@ void main(){
             float fov = 2 * (float)Math.Atan(1 / camD);
             float[] proj = M4.Perspective(fov, asp, 0.1f, 30f);
             float[] vp = M4.Mul(proj, view);
-            for (int k = 0; k < 8; k++) instN[k] = 0;
+            for (int k = 0; k < KINDS; k++) instN[k] = 0;
             for (int i = 0; i < n; i++)
             {
                 Pose p = pose[i];
@@ -653,7 +653,7 @@ void main(){
                 // The per-kind instance array doubles whenever the next 20-float record would not
                 // fit, so growth costs amortised constant time. Each record holds 16 matrix floats
                 // plus hue, glow, the aux amount and one pad value.
-                if (inst[k].Length < (instN[k] + 1) * 20) System.Array.Resize(ref inst[k], inst[k].Length * 2);
+                if (inst[k].Length < (instN[k] + 1) * 20) Array.Resize(ref inst[k], inst[k].Length * 2);
                 float[] a = inst[k]; int o = instN[k] * 20;
                 Q q = p.R;
                 // The unit quaternion is expanded into a rotation matrix that is premultiplied by
@@ -683,12 +683,12 @@ void main(){
             GL.Uniform3f(U(objProg, "c0"), pal[0], pal[1], pal[2]);
             GL.Uniform3f(U(objProg, "c1"), pal[3], pal[4], pal[5]);
             GL.Uniform3f(U(objProg, "c2"), pal[6], pal[7], pal[8]);
-            for (int k = 0; k < 8; k++)
+            for (int k = 0; k < KINDS; k++)
             {
                 if (instN[k] == 0) continue;
                 Mesh m = meshes[k];
                 GL.BindVertexArray(m.Vao);
-                GL.BindBuffer(GL.GL_ARRAY_BUFFER, m.Ibo);
+                GL.BindBuffer(GL.GL_ARRAY_BUFFER, m.InstanceVbo);
                 // The array is pinned so the GC cannot move it while GL copies from its address;
                 // it is freed right after BufferData returns.
                 GCHandle gh = GCHandle.Alloc(inst[k], GCHandleType.Pinned);
