@@ -1,6 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
-using System.IO;
 
 namespace JollySaver
 {
@@ -33,7 +31,7 @@ namespace JollySaver
 
         public Choreo(float aspect, Settings st) { Aspect = aspect; dens = st.DensityScale; sceneLen = st.SceneSeconds; BuildCurves(); }
 
-        // Deterministic pseudo - random from the index and a salt
+        // Deterministic pseudo-random from the index and a salt
         static float Hash(int i, int salt)
         {
             // Classic sine-fract hash: the same (i, salt) always gives the same value in [0,1), so
@@ -90,15 +88,14 @@ namespace JollySaver
         // Time line: which scene, the time in the scene and the blend factor 0..1 (smooth)
         public void Timeline(double t, out int scene, out float local, out float blend)
         {
-            float total = sceneLen;
-            double pos = t / total;
+            double pos = t / sceneLen;
             // Scenes cycle 0,1,2 by whole scene lengths; time is assumed non-negative, otherwise
             // the modulo would be negative.
             scene = (int)Math.Floor(pos) % 3;
-            local = (float)(t - Math.Floor(pos) * total);
+            local = (float)(t - Math.Floor(pos) * sceneLen);
             // Blend rises from 0 to 1 over the last TRANS seconds of a scene, e.g. with 20 s
             // scenes it starts at local 15.5 and stays 0 before.
-            blend = local > total - TRANS ? Smooth((local - (total - TRANS)) / TRANS) : 0f;
+            blend = local > sceneLen - TRANS ? Smooth((local - (sceneLen - TRANS)) / TRANS) : 0f;
         }
 
         // Wash and tree colour at the time, blended between scenes
@@ -120,7 +117,7 @@ namespace JollySaver
         }
 
         // Measured curves of the later scenes
-        public static double StarR(double th) { return 0.84 + 0.16 * Math.Cos(5 * (th - 1.5707963267948966)); }
+        public static double StarR(double th) { return 0.84 + 0.16 * Math.Cos(5 * (th - Math.PI / 2)); }
         // The tree outline as a polygon of x,y pairs.
         static readonly float[] TREE =
         {
@@ -134,7 +131,7 @@ namespace JollySaver
         {
             // Undoes the tree's scale and offset so grid points are tested against the unscaled
             // outline.
-            px /= 0.86f; py = (py - HOY) / 0.86f;  // filled shape: Hs = 0.86, HOY = -0.02
+            px /= HS; py = (py - HOY) / HS;
             bool r = false;
             int n = TREE.Length / 2;
             for (int i = 0, j = n - 1; i < n; j = i++)
@@ -153,7 +150,7 @@ namespace JollySaver
             if (star != null) return;
             star = new Curve(StarR, 1.1789473f, 0.9263158f, 0.0f);
             // The tree - measured once.
-            tree = new Curve((float[])TREE, HS, HOY);
+            tree = new Curve(TREE, HS, HOY);
         }
 
         // First scene: lanes of models drifting diagonally, pulsing with the beat
@@ -216,7 +213,7 @@ namespace JollySaver
             {
                 float r = r0 + i * step;
                 // Count grows with ring circumference so spacing stays near 0.25*dens; at least 6
-                // per ring. This must match the counting loop above or idx runs past n.
+                // per ring. The placing loop below must count the same, or idx runs past n.
                 int cnt = Math.Max(6, (int)Math.Round(circ0 * r / (0.25f * dens)));
                 n += cnt;
             }
@@ -316,12 +313,12 @@ namespace JollySaver
             int armLen = (n + 3 - 1) / 3;
             float cyc = Mod(lt, CYC);
             float m = Morph(cyc);
-            float n2 = (float)Math.Sqrt(A * A + D * D);
+            float halfDiag = (float)Math.Sqrt(A * A + D * D);
             for (int j = 0; j < n; j++)
             {
                 int c = j % cols, r = j / cols;
                 V3 p = new V3((c - (cols - 1) * 0.5f) * pitch, (r - (rows - 1) * 0.5f) * pitch, 0f);
-                float rd = p.Len / n2;
+                float rd = p.Len / halfDiag;
                 bool inT = InTree(p.X, p.Y);
                 float bt = Beat(t - p.Len * 0.6f);
                 Pose s = new Pose();
@@ -332,7 +329,7 @@ namespace JollySaver
                 s.A = 0f;
                 int arm = j % 3;
                 // Fraction along the loop for this model's arm slot.
-                float chase = (float)((j / 3)) / armLen;
+                float chase = (float)(j / 3) / armLen;
                 // Position along the garland loop
                 float th = chase * (float)(2 * Math.PI) + t * 0.16f;
                 V3 loop = Loop(th, m, t); V3 d2 = Loop(th + 0.01f, m, t) - loop;
@@ -436,7 +433,7 @@ namespace JollySaver
         // Occasional short wobble, once per period for each model
         static float Wave(int i, float t)
         {
-            float per = TRANS + 3f * Hash(i, 46);
+            float per = 4.5f + 3f * Hash(i, 46);
             // Period is 4.5 to 7.5 s; the wobble lasts the first 2.6 s of it with 0.4 s fades at
             // each end.
             float u = Mod(t + Hash(i, 47) * per, per);
