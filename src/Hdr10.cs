@@ -104,12 +104,10 @@ namespace JollySaver
                 "D3D11CreateDevice");
             IntPtr dxgiDev = QI(dev, "54ec77fa-1377-44e6-8c32-88fd5f44c84c");
             IntPtr adapter;
-            IntPtr adapterPtr;
             // IDXGIDevice::GetAdapter takes its own reference on the adapter, so the device
             // interface can be released right away.
-            Check(Fn<GetPtrFn>(dxgiDev, 7)(dxgiDev, out adapterPtr), "GetAdapter");
+            Check(Fn<GetPtrFn>(dxgiDev, 7)(dxgiDev, out adapter), "GetAdapter");
             Rel(ref dxgiDev);
-            adapter = adapterPtr;
 
             // is any display in HDR mode?
             bool anyHdr = false;
@@ -145,10 +143,10 @@ namespace JollySaver
                 return false;
             }
 
-            Guid IID2 = new Guid("50c83a1c-e072-4c48-87b0-3630fa36a6d0");
+            Guid IIDFactory2 = new Guid("50c83a1c-e072-4c48-87b0-3630fa36a6d0");
             // The factory is taken from the device's own adapter. A swapchain must come from the
             // factory that owns the device's adapter.
-            Check(Fn<GetParentFn>(adapter, 6)(adapter, ref IID2, out IntPtr factoryP), "GetParent(IDXGIFactory2)");
+            Check(Fn<GetParentFn>(adapter, 6)(adapter, ref IIDFactory2, out IntPtr factoryP), "GetParent(IDXGIFactory2)");
             Rel(ref adapter);
 
             // BufferUsage 0x20 marks the buffers as render-target output. Flip-model swapchains
